@@ -15,7 +15,7 @@ public static Label Label(string s,int size,Color color,bool bold=false){return 
 public static Button Button(string s,Action action,bool primary=true){var b=new Button{Text=s,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlatStyle=FlatStyle.Flat,BackColor=primary?Accent:Panel,ForeColor=White,Font=new Font("Segoe UI",10,FontStyle.Bold),Padding=new Padding(12,7,12,7),Margin=new Padding(0,4,8,4),Cursor=Cursors.Hand};b.FlatAppearance.BorderColor=Border;b.Click+=(a,z)=>action();return b;}
 public static FlowLayoutPanel Stack(bool vertical=true){return new FlowLayoutPanel{AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlowDirection=vertical?FlowDirection.TopDown:FlowDirection.LeftToRight,WrapContents=!vertical,BackColor=Color.Transparent,Margin=new Padding(0,0,0,8)};}
 public static void Open(string path){try{Process.Start(new ProcessStartInfo(path){UseShellExecute=true});}catch(Exception e){MessageBox.Show(e.Message,"elroNia");}}}
-class Api{const string Base="https://backend.example",Key="YOUR_PUBLISHABLE_API_KEY";public string Token,User,Email,RefreshToken;DateTime expires;public bool Admin;public HashSet<string>Approved=new HashSet<string>();public Dictionary<string,Dictionary<string,object>>Orders=new Dictionary<string,Dictionary<string,object>>();
+class Api{static readonly string Base=Environment.GetEnvironmentVariable("ELRONIA_BACKEND")??"https://backend.example";const string Key="YOUR_PUBLISHABLE_API_KEY";public string Token,User,Email,RefreshToken;DateTime expires;public bool Admin;public HashSet<string>Approved=new HashSet<string>();public Dictionary<string,Dictionary<string,object>>Orders=new Dictionary<string,Dictionary<string,object>>();
 static JavaScriptSerializer J=new JavaScriptSerializer();
 public static Dictionary<string,object>Obj(object obj){return(Dictionary<string,object>)obj;}
 public static string Str(Dictionary<string,object>o,string key){return o.ContainsKey(key)?Convert.ToString(o[key]):"";}
@@ -54,7 +54,7 @@ class RegBackup{public string Id{get;set;}public string Name{get;set;}public boo
 /// <summary>
 /// One JSON file per id. Its presence marks that tweak as applied.
 /// </summary>
-static class Tweaks{static string Root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"elroNia","backups");
+static class Tweaks{internal static string Root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"elroNia","backups");
 static JavaScriptSerializer J=new JavaScriptSerializer();
 static string PathReg(string id){switch(id){case "capture":return @"Software\Microsoft\Windows\CurrentVersion\GameDVR";case "gpu":return @"Software\Microsoft\DirectX\UserGpuPreferences";case "mouse":return @"Control Panel\Mouse";}throw new Exception("Unbekannte Einstellung");}
 /// <summary>
@@ -87,4 +87,26 @@ public static string Apply(string id,string path){Directory.CreateDirectory(Root
 /// after the value is back to Before.
 /// </summary>
 public static string Restore(string id){string file=Path.Combine(Root,id+".json");if(!File.Exists(file))return "Keine Sicherung vorhanden.";var b=J.Deserialize<RegBackup>(File.ReadAllText(file));if(b.Id!=id||Name(id,b.Name)!=b.Name)throw new Exception("Ungültige Sicherung.");string value=Read(id,b.Name);if(value!=b.After&&value!=b.Before)throw new Exception("Einstellung wurde zwischenzeitlich verändert. Sicherung bleibt erhalten.");if(value!=b.Before)Write(id,b.Name,b.Exists?b.Before:null);File.Delete(file);return "Ursprünglicher Wert wiederhergestellt.";}}
+/// <summary>
+/// Graphics profiles for the game's own settings file. Only the six keys below are changed, and only
+/// where they already stand. The originals are kept in one file in Tweaks' backups folder, which is
+/// written before the settings file.
+/// </summary>
+static class Profile{static string Ini=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"FortniteGame","Saved","Config","WindowsClient","GameUserSettings.ini"),Backup=Path.Combine(Tweaks.Root,"profile.json");
+static string[]Keys={"sg.ResolutionQuality","sg.ViewDistanceQuality","sg.ShadowQuality","sg.TextureQuality","sg.EffectsQuality","sg.PostProcessQuality"};
+static JavaScriptSerializer J=new JavaScriptSerializer();
+static System.Text.RegularExpressions.Regex Line(string key){return new System.Text.RegularExpressions.Regex("(?m)^(\\s*"+System.Text.RegularExpressions.Regex.Escape(key)+"\\s*=)([^\\r\\n]*)");}
+/// <summary>
+/// Returns the six current values in key order. A missing key throws, so nothing gets written.
+/// </summary>
+static string[]Get(string text){return Keys.Select(k=>{var m=Line(k).Match(text);if(!m.Success)throw new Exception("Grafikwert "+k+" fehlt. Fortnite einmal starten, Grafik speichern und beenden. Keine Änderung.");return m.Groups[2].Value;}).ToArray();}
+static string Put(string text,string[]values){for(int i=0;i<Keys.Length;i++){string v=values[i];text=Line(Keys[i]).Replace(text,m=>m.Groups[1].Value+v,1);}return text;}
+static string Read(){if(!File.Exists(Ini))throw new Exception("Fortnite-Einstellungen nicht gefunden. Fortnite einmal starten und beenden.");return File.ReadAllText(Ini);}
+public static string Apply(int[]v){string text=Read();string[]before=Get(text);Directory.CreateDirectory(Tweaks.Root);if(File.Exists(Backup))throw new Exception("Bereits gesichert. Erst zurücksetzen.");using(var f=new FileStream(Backup,FileMode.CreateNew))using(var w=new StreamWriter(f)){w.Write(J.Serialize(before));w.Flush();f.Flush(true);}File.WriteAllText(Ini,Put(text,v.Select(x=>x.ToString()).ToArray()));return "Profil angewendet. Ausgangswerte gesichert. Fortnite neu starten.";}
+public static string Restore(){if(!File.Exists(Backup))return "Keine Sicherung vorhanden.";var before=J.Deserialize<string[]>(File.ReadAllText(Backup));string text=Read();Get(text);File.WriteAllText(Ini,Put(text,before));File.Delete(Backup);return "Ursprüngliche Grafikwerte wiederhergestellt.";}
+/// <summary>
+/// Applies a profile to a sample text and restores it, without touching the user's files. Throws
+/// unless exactly the six values change and the sample comes back.
+/// </summary>
+public static void SelfTest(){string sample="[ScalabilityGroups]\r\nsg.ResolutionQuality=100.000000\r\nsg.ViewDistanceQuality=3\r\nsg.AntiAliasQuality=3\r\nsg.ShadowQuality=3\r\nsg.PostProcessQuality=3\r\nsg.TextureQuality=3\r\nsg.EffectsQuality=3\r\nsg.FoliageQuality=3\r\n";string[]before=Get(sample);string applied=Put(sample,new[]{"75","1","0","0","0","0"});string[]a=sample.Split('\n'),b=applied.Split('\n');if(a.Length!=b.Length||a.Where((x,i)=>x!=b[i]).Count()!=6||string.Join(",",Get(applied))!="75,1,0,0,0,0"||Put(applied,before)!=sample)throw new Exception("Profil-Selbsttest fehlgeschlagen.");}}
 }
