@@ -1,8 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using SeldeVo;
 using Xunit;
 
@@ -48,5 +52,23 @@ public class BackendTests {
     await api.Refresh();
     Assert.NotEqual(token, api.Token);
     Assert.NotNull(api.User);
+  });
+
+  [Fact]
+  public Task PackagesRefreshDisposesTheCardsItReplaces() => Serve(3600, backend => {
+    var context = SynchronizationContext.Current;
+    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    try {
+      using (var form = new MainForm()) {
+        Func<string, object, object> call = (name, arg) => typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new[] { arg });
+        call("ShowPage", "Pakete");
+        var content = (Control)typeof(MainForm).GetField("content", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        var cards = content.Controls.Cast<Control>().ToArray();
+        var refresh = (Task)call("LoadSlots", false);
+        while (!refresh.IsCompleted) Application.DoEvents();
+        Assert.All(cards, c => Assert.True(c.IsDisposed));
+      }
+    } finally { SynchronizationContext.SetSynchronizationContext(context); }
+    return Task.CompletedTask;
   });
 }

@@ -70,7 +70,7 @@ namespace SeldeVo
   }
   void ShowPage(string page)
   {
-   tab=page;content.SuspendLayout();content.Controls.Clear();
+   tab=page;content.SuspendLayout();var old=content.Controls.Cast<Control>().ToArray();content.Controls.Clear();foreach(var c in old)c.Dispose();
    // Tiers are checked highest first, so the label shows the top tier held. ADMIN takes precedence
    // over all of them.
    account.Text=(api.Token==null?"GAST":api.Admin?"ADMIN":api.Has("ULTIMATE")?"ULTIMATE":api.Has("PRO")?"PRO":api.Has("BASIC")?"BASIC":"FREE")+"  •  "+(api.Token==null?"FREE":"ONLINE");
@@ -162,9 +162,9 @@ namespace SeldeVo
    try{slots=await api.Slots();if(api.Token!=null)await api.Refresh();
     // The page may have changed during the awaits, so the packages list is redrawn only if it is
     // still showing.
-    if(tab=="Pakete"){content.SuspendLayout();content.Controls.Clear();RenderPackages();content.ResumeLayout();}
+    if(tab=="Pakete"){content.SuspendLayout();var old=content.Controls.Cast<Control>().ToArray();content.Controls.Clear();foreach(var c in old)c.Dispose();RenderPackages();content.ResumeLayout();}
     Say("Live-Plätze aktualisiert: "+DateTime.Now.ToString("HH:mm"));}
-   catch(Exception){slots.Clear();if(tab=="Pakete"){content.Controls.Clear();RenderPackages();}Say("Live-Status nicht erreichbar. Reservierungen sind gesperrt.");}
+   catch(Exception){slots.Clear();if(tab=="Pakete"){var old=content.Controls.Cast<Control>().ToArray();content.Controls.Clear();foreach(var c in old)c.Dispose();RenderPackages();}Say("Live-Status nicht erreichbar. Reservierungen sind gesperrt.");}
   }
   void AddGuide(string pkg,string title,string desc,string path){var p=Card(title+"  •  "+pkg,desc,640);p.Controls.Add(Theme.Button("Einstellungen öffnen",()=>Theme.Open(path),true));}
   void AddReg(string pkg,string title,string desc,string id)
