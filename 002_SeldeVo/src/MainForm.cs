@@ -68,9 +68,11 @@ namespace SeldeVo
    var l=Theme.Label(desc,10,Theme.Muted);l.MaximumSize=new Size(width-42,0);p.Controls.Add(l);
    content.Controls.Add(p);return p;
   }
+  // Cleared controls are disposed, so the handles of a replaced page are released.
+  void ClearContent(){var old=content.Controls.Cast<Control>().ToArray();content.Controls.Clear();foreach(var c in old)c.Dispose();}
   void ShowPage(string page)
   {
-   tab=page;content.SuspendLayout();var old=content.Controls.Cast<Control>().ToArray();content.Controls.Clear();foreach(var c in old)c.Dispose();
+   tab=page;content.SuspendLayout();ClearContent();
    // Tiers are checked highest first, so the label shows the top tier held. ADMIN takes precedence
    // over all of them.
    account.Text=(api.Token==null?"GAST":api.Admin?"ADMIN":api.Has("ULTIMATE")?"ULTIMATE":api.Has("PRO")?"PRO":api.Has("BASIC")?"BASIC":"FREE")+"  •  "+(api.Token==null?"FREE":"ONLINE");
@@ -162,9 +164,9 @@ namespace SeldeVo
    try{slots=await api.Slots();if(api.Token!=null)await api.Refresh();
     // The page may have changed during the awaits, so the packages list is redrawn only if it is
     // still showing.
-    if(tab=="Pakete"){content.SuspendLayout();var old=content.Controls.Cast<Control>().ToArray();content.Controls.Clear();foreach(var c in old)c.Dispose();RenderPackages();content.ResumeLayout();}
+    if(tab=="Pakete"){content.SuspendLayout();ClearContent();RenderPackages();content.ResumeLayout();}
     Say("Live-Plätze aktualisiert: "+DateTime.Now.ToString("HH:mm"));}
-   catch(Exception){slots.Clear();if(tab=="Pakete"){var old=content.Controls.Cast<Control>().ToArray();content.Controls.Clear();foreach(var c in old)c.Dispose();RenderPackages();}Say("Live-Status nicht erreichbar. Reservierungen sind gesperrt.");}
+   catch(Exception){slots.Clear();if(tab=="Pakete"){ClearContent();RenderPackages();}Say("Live-Status nicht erreichbar. Reservierungen sind gesperrt.");}
   }
   void AddGuide(string pkg,string title,string desc,string path){var p=Card(title+"  •  "+pkg,desc,640);p.Controls.Add(Theme.Button("Einstellungen öffnen",()=>Theme.Open(path),true));}
   void AddReg(string pkg,string title,string desc,string id)
