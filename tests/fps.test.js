@@ -1,6 +1,6 @@
 // Runs the script of FPS-Vergleich.html, without its page, on small CSVs.
 const test = require("node:test"), assert = require("node:assert"), fs = require("fs"), vm = require("vm");
-const html = fs.readFileSync(__dirname + "/../002_SeldeVo/files/FPS-Vergleich.html", "utf8");
+const html = fs.readFileSync(__dirname + "/../SeldeVo/files/FPS-Vergleich.html", "utf8");
 const page = {};
 vm.runInNewContext(html.match(/<script>([\s\S]*)<\/script>/)[1], page);
 
