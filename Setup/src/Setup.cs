@@ -12,8 +12,8 @@ internal class Setup : Form {
   static readonly string[] Files = { "elroNia.exe", "ANLEITUNG.txt", "Windows.txt", "Fortnite.txt", "Restore.txt", "FPS-Vergleich.html" };
   int step;
   string target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "elroNia");
-  bool desk = true, launch = true;
-  Panel body; Button back, next; TextBox path; CheckBox desktop, start; Label title;
+  bool desk = true;
+  Panel body; Button back, next; TextBox path; CheckBox desktop, start;
   Setup() {
     Text = "elroNia | Installation"; ClientSize = new Size(760, 510); MinimumSize = new Size(760, 550);
     FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen; BackColor = bg; ForeColor = white; Font = new Font("Segoe UI", 10f);
