@@ -26,9 +26,9 @@ namespace SeldeVo
    account=Theme.Label("GAST  •  FREE",10,Theme.Muted,true);account.Dock=DockStyle.Right;top.Controls.Add(account);
    var nw=new Panel{Width=200,Dock=DockStyle.Left,BackColor=Theme.Panel,Padding=new Padding(20,20,12,12)};
    nav=Theme.Stack(true);nav.Dock=DockStyle.Top;nw.Controls.Add(nav);
-   foreach(var p in new[]{"Home","Pakete","Tweaks","FPS Benchmark","Guide","Konto"})
+   foreach(var page in new[]{"Home","Pakete","Tweaks","FPS Benchmark","Guide","Konto"})
    {
-    string page=p;var b=Theme.Button(p,()=>ShowPage(page),false);b.Width=155;b.AutoSize=false;b.Height=46;nav.Controls.Add(b);
+    var b=Theme.Button(page,()=>ShowPage(page),false);b.Width=155;b.AutoSize=false;b.Height=46;nav.Controls.Add(b);
    }
    nav.Controls.Add(Theme.Button("Website ↗",()=>Theme.Open(Website),false));
    nav.Controls.Add(Theme.Button("Onyx ↗",()=>Theme.Open("https://onyx-clips.de/invite/beta-community"),false));
@@ -128,9 +128,8 @@ namespace SeldeVo
    Head("elroNia Store","Kostenlose Beta-Testplätze","FREE unbegrenzt. Premium-Freigaben und Restplätze werden vom bestehenden Supabase-System geladen.");
    var free=Card("FREE   •   0,00 €","Fortnite- und Windows-Guides, Wiederherstellung. Unbegrenzt verfügbar.",640);
    free.Controls.Add(Theme.Button("Jetzt nutzen",()=>ShowPage("Tweaks"),true));
-   foreach(string p in new[]{"BASIC","PRO","ULTIMATE"})
+   foreach(string n in new[]{"BASIC","PRO","ULTIMATE"})
    {
-    string n=p;Action reserve=null;
     string d=n=="BASIC"?"Windows-Optimierung, Backup und Restore":n=="PRO"?"Alle Basic-Funktionen, Grafikprofile und FPS-Benchmark":"Alle Pro-Funktionen, Hardwareprofile und Mausoptionen";
     // Until the first slot load succeeds, the card shows a placeholder instead of a count.
     var card=Card(n+"   •   Kostenlos testen",d+"  |  "+(slots.ContainsKey(n)?slots[n]:"Live-Plätze werden geprüft …"),640);
@@ -144,7 +143,7 @@ namespace SeldeVo
     }
     else if(api.Token==null) card.Controls.Add(Theme.Button("Anmelden",()=>ShowPage("Konto"),true));
     else {
-     reserve=async()=>
+     Action reserve=async()=>
      {
       await Work(async()=>{await api.Reserve(n);await LoadSlots(true);Say("Reserviert. Gib die Anfrage-ID bei Onyx an.");});
      };
@@ -192,7 +191,7 @@ namespace SeldeVo
     int[][] values={new[]{100,1,0,0,0,0},new[]{100,2,1,1,1,1},new[]{75,1,0,0,0,0},new[]{90,1,0,1,0,0},new[]{100,2,1,2,1,1}};
     // Without ULTIMATE only the first two profiles are listed. This matches the index >= 2 check
     // on apply.
-    var choice=new ComboBox{Width=480,DropDownStyle=ComboBoxStyle.DropDownList};choice.Items.AddRange(names.Take(api.Has("ULTIMATE")?5:2).Cast<object>().ToArray());p.Controls.Add(choice);
+    var choice=new ComboBox{Width=480,DropDownStyle=ComboBoxStyle.DropDownList};choice.Items.AddRange(names.Take(api.Has("ULTIMATE")?names.Length:2).ToArray());p.Controls.Add(choice);
     var info=Theme.Label("",11,Theme.Muted);
     void ChangeInfo(object s,EventArgs e){var v=values[choice.SelectedIndex];info.Text="3D-Auflösung: "+v[0]+"% | Sichtweite: "+v[1]+" | Schatten: "+v[2]+"\nTexturen: "+v[3]+" | Effekte: "+v[4]+" | Nachbearbeitung: "+v[5]+"\n0 = Niedrig, 1 = Mittel, 2 = Hoch";}
     // The handler is attached before the index is set, so the info text is filled for the first
