@@ -24,8 +24,8 @@ namespace SeldeVo
    var top=new Panel{Dock=DockStyle.Top,Height=76,BackColor=Theme.Panel,Padding=new Padding(24,12,20,8)};
    var title=Theme.Label("⚡ elroNia",23,Theme.Purple,true);title.Dock=DockStyle.Left;top.Controls.Add(title);
    account=Theme.Label("GAST  •  FREE",10,Theme.Muted,true);account.Dock=DockStyle.Right;top.Controls.Add(account);
-   var nw=new Panel{Width=200,Dock=DockStyle.Left,BackColor=Theme.Panel,Padding=new Padding(20,20,12,12)};
-   nav=Theme.Stack(true);nav.Dock=DockStyle.Top;nw.Controls.Add(nav);
+   var sidebar=new Panel{Width=200,Dock=DockStyle.Left,BackColor=Theme.Panel,Padding=new Padding(20,20,12,12)};
+   nav=Theme.Stack(true);nav.Dock=DockStyle.Top;sidebar.Controls.Add(nav);
    foreach(var page in new[]{"Home","Pakete","Tweaks","FPS Benchmark","Guide","Konto"})
    {
     var b=Theme.Button(page,()=>ShowPage(page),false);b.Width=155;b.AutoSize=false;b.Height=46;nav.Controls.Add(b);
@@ -38,7 +38,7 @@ namespace SeldeVo
    // Docking is laid out from the last-added control back to the first. So the top bar and status
    // line span the full width, the nav column sits between them, and the scroll panel (added
    // first) fills what is left.
-   Controls.Add(scroll);Controls.Add(nw);Controls.Add(status);Controls.Add(top);
+   Controls.Add(scroll);Controls.Add(sidebar);Controls.Add(status);Controls.Add(top);
    timer=new System.Windows.Forms.Timer{Interval=60000};
    // Refreshes only while the packages page is visible and no other operation is running, so a
    // tick never redraws over another page or an action in progress.
@@ -174,7 +174,7 @@ namespace SeldeVo
    // The button label was fixed when the page was drawn, so the tier is checked again after a
    // server refresh. For "gpu" the user must pick the game executable; cancelling returns before
    // any confirmation or change.
-   p.Controls.Add(Theme.Button(api.Has(pkg)?"Anwenden":pkg+" freischalten",async()=>{if(!api.Has(pkg)){ShowPage("Pakete");return;}await Work(async()=>{await api.Refresh();if(!api.Has(pkg))throw new Exception("Paket nicht freigeschaltet.");string folder="";if(id=="gpu"){using(var d=new OpenFileDialog{Filter="Fortnite|FortniteClient-Win64-Shipping.exe",CheckFileExists=true}){if(d.ShowDialog()!=DialogResult.OK)return;folder=d.FileName;}}if(MessageBox.Show(desc+"\n\nJetzt anwenden?","Einstellung bestätigen",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes)Say(Tweaks.Apply(id,folder));});},true));
+   p.Controls.Add(Theme.Button(api.Has(pkg)?"Anwenden":pkg+" freischalten",async()=>{if(!api.Has(pkg)){ShowPage("Pakete");return;}await Work(async()=>{await api.Refresh();if(!api.Has(pkg))throw new Exception("Paket nicht freigeschaltet.");string path="";if(id=="gpu"){using(var d=new OpenFileDialog{Filter="Fortnite|FortniteClient-Win64-Shipping.exe",CheckFileExists=true}){if(d.ShowDialog()!=DialogResult.OK)return;path=d.FileName;}}if(MessageBox.Show(desc+"\n\nJetzt anwenden?","Einstellung bestätigen",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes)Say(Tweaks.Apply(id,path));});},true));
    // Restore errors are caught here because this handler is not wrapped in Work.
    p.Controls.Add(Theme.Button("Zurücksetzen",()=>{try{if(MessageBox.Show("Gesicherten Ausgangswert wiederherstellen?","Bestätigung",MessageBoxButtons.YesNo)==DialogResult.Yes)Say(Tweaks.Restore(id));}catch(Exception ex){Say(ex.Message);MessageBox.Show(ex.Message);}}));
   }

@@ -12,7 +12,7 @@ using Microsoft.Win32;
 namespace SeldeVo{
 static class Theme{ public static Color Bg=Color.FromArgb(8,6,15),Panel=Color.FromArgb(23,15,36),Border=Color.FromArgb(57,32,82),Purple=Color.FromArgb(187,134,252),Accent=Color.FromArgb(124,58,237),Muted=Color.FromArgb(194,181,212),White=Color.White;
 public static Label Label(string s,int size,Color color,bool bold=false){return new Label{Text=s,ForeColor=color,Font=new Font("Segoe UI",size,bold?FontStyle.Bold:FontStyle.Regular),AutoSize=true,Margin=new Padding(0,4,0,6),MaximumSize=new Size(850,0)};}
-public static Button Button(string s,Action action,bool primary=true){var b=new Button{Text=s,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlatStyle=FlatStyle.Flat,BackColor=primary?Accent:Panel,ForeColor=White,Font=new Font("Segoe UI",10,FontStyle.Bold),Padding=new Padding(12,7,12,7),Margin=new Padding(0,4,8,4),Cursor=Cursors.Hand};b.FlatAppearance.BorderColor=Border;b.Click+=(a,z)=>action();return b;}
+public static Button Button(string s,Action action,bool primary=true){var b=new Button{Text=s,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlatStyle=FlatStyle.Flat,BackColor=primary?Accent:Panel,ForeColor=White,Font=new Font("Segoe UI",10,FontStyle.Bold),Padding=new Padding(12,7,12,7),Margin=new Padding(0,4,8,4),Cursor=Cursors.Hand};b.FlatAppearance.BorderColor=Border;b.Click+=(sender,e)=>action();return b;}
 public static FlowLayoutPanel Stack(bool vertical=true){return new FlowLayoutPanel{AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlowDirection=vertical?FlowDirection.TopDown:FlowDirection.LeftToRight,WrapContents=!vertical,BackColor=Color.Transparent,Margin=new Padding(0,0,0,8)};}
 public static void Open(string path){try{Process.Start(new ProcessStartInfo(path){UseShellExecute=true});}catch(Exception e){MessageBox.Show(e.Message,"elroNia");}}}
 class Api{static readonly string Base=Environment.GetEnvironmentVariable("ELRONIA_BACKEND")??"https://backend.example";const string Key="YOUR_PUBLISHABLE_API_KEY";public string Token,User,Email,RefreshToken;DateTime expires;public bool Admin;public HashSet<string>Approved=new HashSet<string>();public Dictionary<string,Dictionary<string,object>>Orders=new Dictionary<string,Dictionary<string,object>>();
@@ -25,7 +25,7 @@ public async Task<object>Request(string endpoint,string method="GET",object body
 var token=Token;
 // An error body's message, msg or error_description is passed on. Any other failure becomes the
 // generic connection error.
-return await Task.Run(()=>{using(var c=new System.Net.WebClient()){c.Encoding=System.Text.Encoding.UTF8;c.Headers["apikey"]=Key;if(auth)c.Headers["Authorization"]="Bearer "+token;c.Headers["Content-Type"]="application/json";try{string r=method=="GET"?c.DownloadString(Base+endpoint):c.UploadString(Base+endpoint,method,body==null?"{}":J.Serialize(body));return string.IsNullOrWhiteSpace(r)?null:J.DeserializeObject(r);}catch(System.Net.WebException e){var x=e.Response;if(x!=null)try{using(var reader=new StreamReader(x.GetResponseStream())){var o=Obj(J.DeserializeObject(reader.ReadToEnd()));var message=Str(o,"message");if(message=="")message=Str(o,"msg");if(message=="")message=Str(o,"error_description");throw new InvalidOperationException(message==""?"Serveranfrage fehlgeschlagen.":message);}}catch(InvalidOperationException){throw;}catch{}throw new InvalidOperationException("Verbindung zu elroNia fehlgeschlagen.");}}
+return await Task.Run(()=>{using(var c=new System.Net.WebClient()){c.Encoding=System.Text.Encoding.UTF8;c.Headers["apikey"]=Key;if(auth)c.Headers["Authorization"]="Bearer "+token;c.Headers["Content-Type"]="application/json";try{string r=method=="GET"?c.DownloadString(Base+endpoint):c.UploadString(Base+endpoint,method,body==null?"{}":J.Serialize(body));return string.IsNullOrWhiteSpace(r)?null:J.DeserializeObject(r);}catch(System.Net.WebException e){var response=e.Response;if(response!=null)try{using(var reader=new StreamReader(response.GetResponseStream())){var o=Obj(J.DeserializeObject(reader.ReadToEnd()));var message=Str(o,"message");if(message=="")message=Str(o,"msg");if(message=="")message=Str(o,"error_description");throw new InvalidOperationException(message==""?"Serveranfrage fehlgeschlagen.":message);}}catch(InvalidOperationException){throw;}catch{}throw new InvalidOperationException("Verbindung zu elroNia fehlgeschlagen.");}}
 });}
 /// <summary>
 /// Refresh loads role and orders. If it fails, Logout drops the half-built session.
@@ -35,7 +35,7 @@ public async Task Login(string email,string password){var session=Obj(await Requ
 /// Renews the token when it expires within two minutes, then always reloads account and orders.
 /// </summary>
 public async Task Refresh(){if(Token==null)return;if(DateTime.UtcNow.AddMinutes(2)>=expires){
-try{var x=Obj(await Request("/auth/v1/token?grant_type=refresh_token","POST",new{refresh_token=RefreshToken}));Token=Str(x,"access_token");RefreshToken=Str(x,"refresh_token");expires=DateTime.UtcNow.AddSeconds(Convert.ToDouble(x["expires_in"]));}catch{Logout();throw new Exception("Sitzung abgelaufen. Bitte erneut anmelden.");}
+try{var session=Obj(await Request("/auth/v1/token?grant_type=refresh_token","POST",new{refresh_token=RefreshToken}));Token=Str(session,"access_token");RefreshToken=Str(session,"refresh_token");expires=DateTime.UtcNow.AddSeconds(Convert.ToDouble(session["expires_in"]));}catch{Logout();throw new Exception("Sitzung abgelaufen. Bitte erneut anmelden.");}
 }var r=(object[])await Request("/rest/v1/cube_accounts?select=role,package&user_id=eq."+Uri.EscapeDataString(User),"GET",null,true);
 // Exactly one account row is required.
 if(r.Length!=1)throw new Exception("Konto nicht verfügbar. Bitte E-Mail bestätigen und über die Website anmelden.");Admin=Str(Obj(r[0]),"role")=="admin";
@@ -56,7 +56,7 @@ class RegBackup{public string Id{get;set;}public string Name{get;set;}public boo
 /// </summary>
 static class Tweaks{internal static string Root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"elroNia","backups");
 static JavaScriptSerializer J=new JavaScriptSerializer();
-static string PathReg(string id){switch(id){case "capture":return @"Software\Microsoft\Windows\CurrentVersion\GameDVR";case "gpu":return @"Software\Microsoft\DirectX\UserGpuPreferences";case "mouse":return @"Control Panel\Mouse";}throw new Exception("Unbekannte Einstellung");}
+static string KeyPath(string id){switch(id){case "capture":return @"Software\Microsoft\Windows\CurrentVersion\GameDVR";case "gpu":return @"Software\Microsoft\DirectX\UserGpuPreferences";case "mouse":return @"Control Panel\Mouse";}throw new Exception("Unbekannte Einstellung");}
 /// <summary>
 /// For gpu the value name is the full path of the chosen executable, so the file must exist and
 /// carry that exact file name.
@@ -68,11 +68,11 @@ static RegistryValueKind Kind(string id){return id=="capture"?RegistryValueKind.
 /// Returns null when the key or value is absent. A value of an unexpected registry type throws, so
 /// nothing gets overwritten.
 /// </summary>
-static string Read(string id,string name){using(var k=Registry.CurrentUser.OpenSubKey(PathReg(id))){if(k==null||!k.GetValueNames().Contains(name,StringComparer.OrdinalIgnoreCase))return null;if(k.GetValueKind(name)!=Kind(id))throw new Exception("Unerwarteter Werttyp; keine Änderung.");return Convert.ToString(k.GetValue(name));}}
+static string Read(string id,string name){using(var k=Registry.CurrentUser.OpenSubKey(KeyPath(id))){if(k==null||!k.GetValueNames().Contains(name,StringComparer.OrdinalIgnoreCase))return null;if(k.GetValueKind(name)!=Kind(id))throw new Exception("Unerwarteter Werttyp; keine Änderung.");return Convert.ToString(k.GetValue(name));}}
 /// <summary>
 /// Null deletes the value, restoring its absence. DWord strings must parse as int.
 /// </summary>
-static void Write(string id,string name,string value){using(var k=Registry.CurrentUser.CreateSubKey(PathReg(id))){if(value==null)k.DeleteValue(name,false);else if(Kind(id)==RegistryValueKind.DWord)k.SetValue(name,int.Parse(value),Kind(id));else k.SetValue(name,value,Kind(id));}}
+static void Write(string id,string name,string value){using(var k=Registry.CurrentUser.CreateSubKey(KeyPath(id))){if(value==null)k.DeleteValue(name,false);else if(Kind(id)==RegistryValueKind.DWord)k.SetValue(name,int.Parse(value),Kind(id));else k.SetValue(name,value,Kind(id));}}
 /// <summary>
 /// Backup is written with CreateNew and flushed to disk before the registry write, so an applied
 /// tweak always has its original on file. For gpu, existing GpuPreference entries are rewritten in
